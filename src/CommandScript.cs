@@ -100,7 +100,7 @@ namespace RemoteMiniCommander
                         // With no argument after "@local ", mc_args[0] throws, which the catch
                         // below logs as a failed line.
                         var mc_args = rx.Matches(line.Substring(7).Trim());
-                        string file = mc_args[0].Value.Trim();
+                        string file = mc_args[0].Value.Trim('"');
                         string args = "";
                         for (int i = 1; i < mc_args.Count; i++)
                             args += " " + mc_args[i];

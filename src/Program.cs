@@ -55,6 +55,7 @@ namespace RemoteMiniCommander
         private static Dictionary<int, SshConnectionInfo> _connectionsInfo = new Dictionary<int, SshConnectionInfo>();
         private static Dictionary<int, CommandScript> _commandsInfo = new Dictionary<int, CommandScript>();
         private static ConnectionPool _connecntionPool = null;
+        private static SshClient _sshConnection = null;
         private static bool _connected = false;
 
         // activity state thread
@@ -209,10 +210,11 @@ namespace RemoteMiniCommander
         {
             if (_connecntionPool != null)
             {
-                // Disposing the shell ends the shell channel only. The SshClient that created it
-                // is not kept anywhere, so its own session is not closed here.
+                // Disposing the shell ends the shell channel only; the SshClient that created it
+                // closes its own session.
                 if (_connecntionPool.getScp() != null) _connecntionPool.getScp().Disconnect();
                 if (_connecntionPool.getShell() != null) _connecntionPool.getShell().Dispose();
+                if (_sshConnection != null) _sshConnection.Disconnect();
             }
             _connected = false;
             setHint("State: " + (_connected ? "Connected" : "Disconnected"));
@@ -241,18 +243,20 @@ namespace RemoteMiniCommander
                 try
                 {
                     setHint("State: Starting SCP...");
-                    // Both clients authenticate with the password only; the "key" setting is shown
-                    // in the error message but not used to log in.
-                    ScpClient scpConnection = new ScpClient(sci.Hostname, sci.Port, sci.Username, sci.Password);
+                    // Both clients log in with the "key" file when it is given, else with the password.
+                    ConnectionInfo loginInfo = sci.IdentityFilename.Trim().Equals("") ?
+                        (ConnectionInfo)new PasswordConnectionInfo(sci.Hostname, sci.Port, sci.Username, sci.Password) :
+                        new PrivateKeyConnectionInfo(sci.Hostname, sci.Port, sci.Username, new PrivateKeyFile(sci.IdentityFilename));
+                    ScpClient scpConnection = new ScpClient(loginInfo);
                     scpConnection.Connect();
 
                     setHint("State: Starting SSH...");
-                    SshClient sshConnection = new SshClient(sci.Hostname, sci.Port, sci.Username, sci.Password);
-                    sshConnection.Connect();
+                    _sshConnection = new SshClient(loginInfo);
+                    _sshConnection.Connect();
 
                     // A buffer size of 1024 caps each read from the shell. Terminal sizes of 0 are
                     // passed through unchanged.
-                    _connecntionPool = new ConnectionPool(sci, scpConnection, sshConnection.CreateShellStream("RMC Shell", 0, 0, 0, 0, 1024));
+                    _connecntionPool = new ConnectionPool(sci, scpConnection, _sshConnection.CreateShellStream("RMC Shell", 0, 0, 0, 0, 1024));
 
                     // clear response and shot result
                     setHint("State: Starting shell...");
