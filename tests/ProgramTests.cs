@@ -26,7 +26,8 @@ namespace RemoteMiniCommander.Tests
         public ProgramFixture()
         {
             Directory.CreateDirectory(Path.Combine(Folder, "scripts"));
-            Directory.CreateDirectory(Path.Combine(Folder, "my dir"));
+            string runScript = Path.Combine(Folder, "my dir", "run.sh");
+            Directory.CreateDirectory(Path.GetDirectoryName(runScript));
             CopyFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "icons"), Path.Combine(Folder, "icons"));
             Environment.CurrentDirectory = Folder;
 
@@ -41,10 +42,10 @@ namespace RemoteMiniCommander.Tests
                 "@put remote.txt",
                 "cat remote.txt",
                 "@get remote.txt \"got file.txt\"",
-                "@local \"" + Path.Combine(Folder, "my dir", "run.sh") + "\" made.txt" });
+                "@local \"" + runScript + "\" made.txt" });
             File.WriteAllText(Path.Combine("scripts", "b.rmc"), "uptime\n");
-            File.WriteAllText(Path.Combine("my dir", "run.sh"), "#!/bin/sh\necho ran > \"$1\"\n");
-            Process.Start("chmod", "+x \"my dir/run.sh\"").WaitForExit();
+            File.WriteAllText(runScript, "#!/bin/sh\necho ran > \"$1\"\n");
+            Process.Start("chmod", "+x \"" + runScript + "\"").WaitForExit();
 
             Menu = (ContextMenuStrip)Call("getContextMenu");
         }
