@@ -110,6 +110,7 @@ namespace RemoteMiniCommander
                         // Blocks the UI thread until the local program exits, so the next script
                         // line sees its finished result.
                         p.WaitForExit();
+                        p.Dispose();
                     }
 
                     // remote command execute
@@ -126,16 +127,20 @@ namespace RemoteMiniCommander
                         {
                             // Takes whatever text is buffered; the loop repeats until the prompt
                             // appears.
-                            var res = shell.Expect(new Regex(".+", RegexOptions.Singleline));
+                            var res = shell.Expect(new Regex(".+", RegexOptions.Singleline), Program._promptTimeout);
+                            // No output for Program._promptTimeout, or a closed shell, fails the
+                            // line; its output so far goes into the logged message.
+                            if (res == null) throw new Exception(output + Environment.NewLine + "No prompt from the remote command.");
                             output += res;
                             // Keeps the log window painting while this loop holds the UI thread.
                             Application.DoEvents();
                         }
-                        // Stops when the prompt sits one character before the end of the output,
-                        // which allows a single trailing character such as a space. With prompt
-                        // "#", output "root@h:~# " ends the loop.
-                        while (output == "" || output.Length - pool.PromptChar.Length - 1 < 0 ||
-                            output.Substring(output.Length - pool.PromptChar.Length - 1, pool.PromptChar.Length) != pool.PromptChar);
+                        // Stops when the prompt ends the output or sits one character before its
+                        // end, which allows a single trailing character such as a space. With prompt
+                        // "#", output "root@h:~# " or "root@h:~#" ends the loop.
+                        while (output == "" || !output.EndsWith(pool.PromptChar) &&
+                            (output.Length - pool.PromptChar.Length - 1 < 0 ||
+                            output.Substring(output.Length - pool.PromptChar.Length - 1, pool.PromptChar.Length) != pool.PromptChar));
 
                         // clear response and shot result
                         _log.log(output);

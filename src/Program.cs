@@ -36,6 +36,8 @@ namespace RemoteMiniCommander
         private const string _connectionsFile = "connections.rmc";
         private const string _commandsDirectory = "scripts";
         private const string _iconsDirectory = "icons";
+        // longest wait for more shell output before the prompt counts as missing
+        public static readonly TimeSpan _promptTimeout = TimeSpan.FromSeconds(60);
 
         // application icons
         static Icon _connectedIcon = new Icon(Path.Combine(_iconsDirectory, "connected.ico"));
@@ -174,8 +176,8 @@ namespace RemoteMiniCommander
         static void addCommandsMenu(ContextMenuStrip cms)
         {
             DirectoryInfo dir = new DirectoryInfo(_commandsDirectory);
-            // Throws if the scripts directory is missing, and the tray icon is never shown then.
-            FileInfo[] files = dir.GetFiles("*.rmc");
+            // A missing scripts directory gives an empty Commands menu.
+            FileInfo[] files = dir.Exists ? dir.GetFiles("*.rmc") : new FileInfo[0];
 
             int index = 0;
 
@@ -240,6 +242,7 @@ namespace RemoteMiniCommander
             // built.
             if (_connectionsInfo.TryGetValue((int)(sender as ToolStripItem).Tag, out sci))
             {
+                ScpClient scpConnection = null;
                 try
                 {
                     setHint("State: Starting SCP...");
@@ -247,7 +250,7 @@ namespace RemoteMiniCommander
                     ConnectionInfo loginInfo = sci.IdentityFilename.Trim().Equals("") ?
                         (ConnectionInfo)new PasswordConnectionInfo(sci.Hostname, sci.Port, sci.Username, sci.Password) :
                         new PrivateKeyConnectionInfo(sci.Hostname, sci.Port, sci.Username, new PrivateKeyFile(sci.IdentityFilename));
-                    ScpClient scpConnection = new ScpClient(loginInfo);
+                    scpConnection = new ScpClient(loginInfo);
                     scpConnection.Connect();
 
                     setHint("State: Starting SSH...");
@@ -262,16 +265,18 @@ namespace RemoteMiniCommander
                     setHint("State: Starting shell...");
                     var shell = _connecntionPool.getShell();
                     string output = "";
-                    // Waits until the login banner ends with the prompt, so the first script
-                    // command is not mixed with banner text. This blocks with no timeout if the
-                    // prompt never arrives.
+                    // Waits until the login banner ends with the prompt, or with the prompt and one
+                    // more character, so the first script command is not mixed with banner text.
+                    // No output for _promptTimeout, or a closed shell, fails the connect.
                     do
                     {
-                        var res = shell.Expect(new Regex(".+", RegexOptions.Singleline));
+                        var res = shell.Expect(new Regex(".+", RegexOptions.Singleline), _promptTimeout);
+                        if (res == null) throw new Exception("No prompt \"" + _connecntionPool.PromptChar + "\" from the shell.");
                         output += res;
                     }
-                    while (output == "" || output.Length - _connecntionPool.PromptChar.Length - 1 < 0 ||
-                        output.Substring(output.Length - _connecntionPool.PromptChar.Length - 1, _connecntionPool.PromptChar.Length) != _connecntionPool.PromptChar);
+                    while (output == "" || !output.EndsWith(_connecntionPool.PromptChar) &&
+                        (output.Length - _connecntionPool.PromptChar.Length - 1 < 0 ||
+                        output.Substring(output.Length - _connecntionPool.PromptChar.Length - 1, _connecntionPool.PromptChar.Length) != _connecntionPool.PromptChar));
 
                     _connected = true;
                     setHint("State: Connected to " + _connecntionPool.Host + ":" + _connecntionPool.Port);
@@ -286,6 +291,9 @@ namespace RemoteMiniCommander
                         "\nPort: " + sci.Port + "\nUsername: " + (sci.Username.Trim().Equals("") ? "[none]" : sci.Username) +
                         "\nIdentity File: " + (sci.IdentityFilename.Trim().Equals("") ? "[none]" : sci.IdentityFilename) + "\n\nException: " + ex.Message;
                     MessageBox.Show(errorMsg, "Fail", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    // Closes the clients that were opened before the failure.
+                    if (scpConnection != null) scpConnection.Disconnect();
+                    if (_sshConnection != null) _sshConnection.Disconnect();
                     _connected = false;
                     setHint("State: Disconnected");
                 }
@@ -334,9 +342,9 @@ namespace RemoteMiniCommander
             }
         }
         /// <summary>
-        /// True starts a blink thread and hides the menu; false restores the menu and aborts the
-        /// current thread. Every true call must be matched by a false call, or the thread keeps
-        /// running.
+        /// True starts a blink thread and hides the menu; false restores the menu, aborts the
+        /// blink thread and waits for it to end. Every true call must be matched by a false call,
+        /// or the thread keeps running.
         /// </summary>
         static void SetActivity(bool value)
         {
@@ -351,7 +359,11 @@ namespace RemoteMiniCommander
             else
             {
                 _notifyIcon.ContextMenuStrip = _notifyPopup;
-                if (_activityThread != null) _activityThread.Abort();
+                if (_activityThread != null)
+                {
+                    _activityThread.Abort();
+                    _activityThread.Join();
+                }
                 _notifyIcon.Icon = _inactiveIcon;
             }
         }

@@ -35,14 +35,17 @@ namespace RemoteMiniCommander.Tests
             File.WriteAllLines("connections.rmc", new[] {
                 "localhost:" + Port + user + "&pass=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_PASS")),
                 "localhost:" + Port + user + "&key=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_KEY")),
-                "localhost" });
+                "localhost",
+                "localhost:" + Port + "?user=" + User + "&pass=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_PASS")) });
             File.WriteAllLines(Path.Combine("scripts", "a.rmc"), new[] {
                 "@title Transfer and run",
                 "@put \"local file.txt\" remote.txt",
                 "@put remote.txt",
                 "cat remote.txt",
+                "PS1='rmc$'",
                 "@get remote.txt \"got file.txt\"",
-                "@local \"" + runScript + "\" made.txt" });
+                "@local \"" + runScript + "\" made.txt",
+                "sleep 600" });
             File.WriteAllText(Path.Combine("scripts", "b.rmc"), "uptime\n");
             File.WriteAllText(runScript, "#!/bin/sh\necho ran > \"$1\"\n");
             Process.Start("chmod", "+x \"" + runScript + "\"").WaitForExit();
@@ -107,11 +110,23 @@ namespace RemoteMiniCommander.Tests
             Assert.Equal(new[] { "Connect", "Disconnect", "Commands", "", "About", "Exit" },
                 _fixture.Menu.Items.Cast<ToolStripItem>().Select(i => i.Text));
             string server = "localhost:" + ProgramFixture.Port + " [" + ProgramFixture.User + "]";
-            Assert.Equal(new[] { "1: " + server, "2: " + server, "3: localhost:22" },
+            Assert.Equal(new[] { "1: " + server, "2: " + server, "3: localhost:22", "4: " + server },
                 SubMenu("_connectItem").Cast<ToolStripItem>().Select(i => i.Text));
             Assert.Equal(new[] { "Transfer and run", "b.rmc" },
                 SubMenu("_commandsItem").Cast<ToolStripItem>().Select(i => i.Text).OrderBy(t => t, StringComparer.Ordinal));
             Assert.False(_fixture.Menu.Items[2].Available);
+
+            // With no scripts folder the Commands menu stays as it is.
+            Environment.CurrentDirectory = Directory.CreateDirectory("no scripts").FullName;
+            try
+            {
+                ProgramFixture.Call("addCommandsMenu", _fixture.Menu);
+            }
+            finally
+            {
+                Environment.CurrentDirectory = _fixture.Folder;
+            }
+            Assert.Equal(2, SubMenu("_commandsItem").Count);
         }
 
         [Fact]
@@ -150,8 +165,10 @@ namespace RemoteMiniCommander.Tests
             Assert.Contains("Success put file from 'local file.txt' to 'remote.txt'", text);
             Assert.Contains(" ----- Start: @put remote.txt ----- " + Environment.NewLine +
                 "Incorrect parameters for file put command." + Environment.NewLine + " ----- Start: cat remote.txt", text);
+            Assert.Contains(" ----- Finish: PS1='rmc$' ----- ", text);
             Assert.Contains("cat remote.txt\r\nrmc payload", text);
             Assert.Contains(" ----- Finish: @local", text);
+            Assert.EndsWith("sleep 600\r\n" + Environment.NewLine + "No prompt from the remote command." + Environment.NewLine, text);
             Assert.Equal("rmc payload", File.ReadAllText("got file.txt"));
             Assert.Equal("ran", File.ReadAllText("made.txt").Trim());
             log.Close();
@@ -164,8 +181,24 @@ namespace RemoteMiniCommander.Tests
         }
 
         [Fact]
-        public void ConnectWithKeyThenExit()
+        public void ConnectWithWrongPromptFailsThenWithKeyThenExit()
         {
+            // The shell's "$" prompt never matches the default "#": the connect fails with the box.
+            bool failed = false;
+            Timer timer = new Timer { Interval = 200 };
+            timer.Tick += (sender, e) =>
+            {
+                Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Fail");
+                if (box == null) return;
+                failed = true;
+                timer.Stop();
+                box.Close();
+            };
+            timer.Start();
+            ProgramFixture.Call("ConnectClick", SubMenu("_connectItem")[3], EventArgs.Empty);
+            Assert.True(failed);
+            Assert.Equal("[RMC 0.1] State: Disconnected", Hint());
+
             Connect(1);
             ProgramFixture.Call("ExitClick", null, EventArgs.Empty);
             Assert.Equal(0, OpenSessions());
