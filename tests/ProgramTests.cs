@@ -32,11 +32,12 @@ namespace RemoteMiniCommander.Tests
             Environment.CurrentDirectory = Folder;
 
             string user = "?user=" + User + "&prompt=%24";
+            string pass = "&pass=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_PASS"));
             File.WriteAllLines("connections.rmc", new[] {
-                "localhost:" + Port + user + "&pass=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_PASS")),
+                "localhost:" + Port + user + pass,
                 "localhost:" + Port + user + "&key=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_KEY")),
                 "localhost",
-                "localhost:" + Port + "?user=" + User + "&pass=" + HttpUtility.UrlEncode(Environment.GetEnvironmentVariable("RMC_TEST_PASS")) });
+                "localhost:" + Port + "?user=" + User + pass });
             File.WriteAllLines(Path.Combine("scripts", "a.rmc"), new[] {
                 "@title Transfer and run",
                 "@put \"local file.txt\" remote.txt",
