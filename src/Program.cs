@@ -56,7 +56,7 @@ namespace RemoteMiniCommander
         // connection pool class
         private static Dictionary<int, SshConnectionInfo> _connectionsInfo = new Dictionary<int, SshConnectionInfo>();
         private static Dictionary<int, CommandScript> _commandsInfo = new Dictionary<int, CommandScript>();
-        private static ConnectionPool _connecntionPool = null;
+        private static ConnectionPool _connectionPool = null;
         private static SshClient _sshConnection = null;
         private static bool _connected = false;
 
@@ -210,12 +210,12 @@ namespace RemoteMiniCommander
         }
         static void CloseConnections()
         {
-            if (_connecntionPool != null)
+            if (_connectionPool != null)
             {
                 // Disposing the shell ends the shell channel only; the SshClient that created it
                 // closes its own session.
-                if (_connecntionPool.getScp() != null) _connecntionPool.getScp().Disconnect();
-                if (_connecntionPool.getShell() != null) _connecntionPool.getShell().Dispose();
+                if (_connectionPool.getScp() != null) _connectionPool.getScp().Disconnect();
+                if (_connectionPool.getShell() != null) _connectionPool.getShell().Dispose();
                 if (_sshConnection != null) _sshConnection.Disconnect();
             }
             _connected = false;
@@ -259,11 +259,11 @@ namespace RemoteMiniCommander
 
                     // A buffer size of 1024 caps each read from the shell. Terminal sizes of 0 are
                     // passed through unchanged.
-                    _connecntionPool = new ConnectionPool(sci, scpConnection, _sshConnection.CreateShellStream("RMC Shell", 0, 0, 0, 0, 1024));
+                    _connectionPool = new ConnectionPool(sci, scpConnection, _sshConnection.CreateShellStream("RMC Shell", 0, 0, 0, 0, 1024));
 
                     // clear response and shot result
                     setHint("State: Starting shell...");
-                    var shell = _connecntionPool.getShell();
+                    var shell = _connectionPool.getShell();
                     string output = "";
                     // Waits until the login banner ends with the prompt, or with the prompt and one
                     // more character, so the first script command is not mixed with banner text.
@@ -271,15 +271,15 @@ namespace RemoteMiniCommander
                     do
                     {
                         var res = shell.Expect(new Regex(".+", RegexOptions.Singleline), _promptTimeout);
-                        if (res == null) throw new Exception("No prompt \"" + _connecntionPool.PromptChar + "\" from the shell.");
+                        if (res == null) throw new Exception("No prompt \"" + _connectionPool.PromptChar + "\" from the shell.");
                         output += res;
                     }
-                    while (output == "" || !output.EndsWith(_connecntionPool.PromptChar) &&
-                        (output.Length - _connecntionPool.PromptChar.Length - 1 < 0 ||
-                        output.Substring(output.Length - _connecntionPool.PromptChar.Length - 1, _connecntionPool.PromptChar.Length) != _connecntionPool.PromptChar));
+                    while (output == "" || !output.EndsWith(_connectionPool.PromptChar) &&
+                        (output.Length - _connectionPool.PromptChar.Length - 1 < 0 ||
+                        output.Substring(output.Length - _connectionPool.PromptChar.Length - 1, _connectionPool.PromptChar.Length) != _connectionPool.PromptChar));
 
                     _connected = true;
-                    setHint("State: Connected to " + _connecntionPool.Host + ":" + _connecntionPool.Port);
+                    setHint("State: Connected to " + _connectionPool.Host + ":" + _connectionPool.Port);
                 }
                 catch (Exception ex)
                 {
@@ -321,13 +321,13 @@ namespace RemoteMiniCommander
             if (_commandsInfo.TryGetValue((int)(sender as ToolStripItem).Tag, out cs))
             {
                 _commandsItem.GetCurrentParent().Enabled = false;
-                cs.Execute(_connecntionPool);
+                cs.Execute(_connectionPool);
                 _commandsItem.GetCurrentParent().Enabled = true;
             }
 
             // restore button
             setItemsVisible();
-            setHint("State: " + (_connected ? "Connected to " + _connecntionPool.Host + ":" + _connecntionPool.Port : "Disconnected"));
+            setHint("State: " + (_connected ? "Connected to " + _connectionPool.Host + ":" + _connectionPool.Port : "Disconnected"));
         }
 
         // active indicator thread
